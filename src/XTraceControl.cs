@@ -1,0 +1,61 @@
+using System;
+using System.Windows.Forms;
+using System.IO;
+
+namespace TraceEnvironment
+{
+	public class XTraceControl : TextBox, IXTraceControl
+	{
+        private delegate void delegateAddNewLine(String aLine);
+        /// <summary>
+        /// Appends one line to the text box and scrolls so the newest line is visible. Calls from
+        /// other threads are queued to the UI thread.
+        /// </summary>
+        private void AddNewLine(String line)
+		{
+            if (InvokeRequired)
+            {
+                delegateAddNewLine operation = new delegateAddNewLine(AddNewLine);
+                // BeginInvoke returns without waiting, so lines written from worker threads show
+                // up later than the call that produced them.
+                BeginInvoke(operation, new Object[] { line });
+                return;
+            }
+
+			Int32 newLength;
+			String[] newLines;
+
+            if (Lines != null)
+            {
+				// The array is always one longer than Lines, and at least 2 long. The last slot
+				// stays blank so the text ends with a line break. With Lines = ["a",""] we get
+				// ["a","", ""], then "a" is overwritten? No: slot newLength-2 = 1 takes the new
+				// line, giving ["a", line, ""].
+				newLength = Math.Max(Lines.Length + 1, 2);
+				newLines = new String[newLength];
+                Lines.CopyTo(newLines, 0);
+            }
+            else
+            {
+				newLength = 2;
+                newLines = new String[newLength];
+            }
+
+			newLines[newLength - 2] = line;
+			newLines[newLength - 1] = "";
+            Lines = newLines;
+
+			SelectionStart = TextLength;
+			ScrollToCaret();
+		}
+
+		public void WriteLine(String aFormat, params Object[] aObjects)
+		{
+			// A message in which format items and arguments do not match throws a FormatException
+			// here, before anything is added.
+			StringWriter stringWriter = new StringWriter();
+			stringWriter.Write(aFormat, aObjects);
+            AddNewLine(stringWriter.GetStringBuilder().ToString());
+		}
+	}
+}

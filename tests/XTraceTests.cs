@@ -1,0 +1,207 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Runtime.Remoting;
+using Xunit;
+using TraceEnvironment;
+
+// XTrace holds static state: no two tests may run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TraceEnvironment.Tests
+{
+	//---------------------------------------------------------------
+	class RecordingListener : IXTraceControl
+	{
+		public List<String> Lines = new List<String>();
+		public Exception ToThrow = null;
+
+		public void WriteLine(String aFormat, params Object[] aObjects)
+		{
+			if (ToThrow != null)
+			{
+				throw ToThrow;
+			}
+			Lines.Add(String.Format(aFormat, aObjects));
+		}
+	}
+
+	//---------------------------------------------------------------
+	public class XTraceTests : IDisposable
+	{
+		RecordingListener listener = new RecordingListener();
+		List<IXTraceControl> added = new List<IXTraceControl>();
+
+		// Resets XTrace's static state after each test.
+		public void Dispose()
+		{
+			foreach (IXTraceControl traceControl in added)
+			{
+				XTrace.RemoveListener(traceControl);
+			}
+			XTrace.Level = XTrace.XLevel.DebugInfo;
+			XTrace.TraceControl = null;
+		}
+
+		void Listen(IXTraceControl aTraceControl)
+		{
+			XTrace.AddListener(aTraceControl);
+			added.Add(aTraceControl);
+		}
+
+		// Checks "<timestamp>: <text>" and returns the text.
+		static String Text(String aLine)
+		{
+			Int32 split = aLine.IndexOf(": ", aLine.IndexOf(' '));
+			DateTime.Parse(aLine.Substring(0, split));
+			return aLine.Substring(split + 2);
+		}
+
+		//---------------------------------------------------------------
+		[Fact]
+		public void LevelDropsLowerMessagesAndPrefixesTheRest()
+		{
+			Listen(listener);
+			XTrace.Level = XTrace.XLevel.Warning;
+
+			XTrace.DebugInfo("debug {0}", 1);
+			XTrace.ReleaseInfo("release {0}", 2);
+			XTrace.Warning("warning {0}", 3);
+			XTrace.Error("error {0} {1}", 4, "x");
+
+			Assert.Equal(2, listener.Lines.Count);
+			Assert.Equal("WARNING: warning 3", Text(listener.Lines[0]));
+			Assert.Equal("ERROR: error 4 x", Text(listener.Lines[1]));
+		}
+
+		//---------------------------------------------------------------
+		[Fact]
+		public void WithoutControlOrListenerMessagesGoToTheConsole()
+		{
+			TextWriter console = Console.Out;
+			StringWriter output = new StringWriter();
+			Console.SetOut(output);
+			try
+			{
+				XTrace.ReleaseInfo("to console {0}", 7);
+			}
+			finally
+			{
+				Console.SetOut(console);
+			}
+			Assert.Equal("to console 7", Text(output.ToString().TrimEnd()));
+		}
+
+		//---------------------------------------------------------------
+		[Fact]
+		public void FatalErrorTracesAtAnyLevelAndThrows()
+		{
+			Listen(listener);
+			XTrace.Level = XTrace.XLevel.Error;
+
+			var exception = Assert.Throws<XTrace.FatalErrorException>(() => XTrace.FatalError("failed: {0}", "{1}"));
+
+			Assert.Equal("failed: {1}", exception.Message);
+			Assert.Equal("FATAL ERROR: failed: {1}", Text(Assert.Single(listener.Lines)));
+		}
+
+		//---------------------------------------------------------------
+		[Fact]
+		public void AssertTracesAndThrowsOnlyWhenFalse()
+		{
+			Listen(listener);
+			XTrace.Level = XTrace.XLevel.Error;
+
+			XTrace.Assert(true, "holds {0}", 1);
+			Assert.Empty(listener.Lines);
+
+			var exception = Assert.Throws<XTrace.AssertionFailedException>(() => XTrace.Assert(false, "broken {0}", 2));
+
+			Assert.Equal("broken 2", exception.Message);
+			Assert.Equal("ASSERTION FAILED: broken 2", Text(Assert.Single(listener.Lines)));
+		}
+
+		//---------------------------------------------------------------
+		[Fact]
+		public void LogfileHoldsEveryMessage()
+		{
+			String path = Path.GetTempFileName();
+			Listen(listener);
+
+			XTrace.OpenLogfile(path);
+			try
+			{
+				XTrace.DebugInfo("first {0}", 1);
+				Assert.Throws<XTrace.AssertionFailedException>(() => XTrace.OpenLogfile(path));
+				XTrace.Error("second");
+			}
+			finally
+			{
+				XTrace.CloseLogfile();
+			}
+			Assert.Throws<XTrace.AssertionFailedException>(() => XTrace.CloseLogfile());
+
+			String[] logged = File.ReadAllLines(path);
+			File.Delete(path);
+			Assert.Equal(new[] { "first 1", "ASSERTION FAILED: A Logfile is already open!", "ERROR: second" },
+				Array.ConvertAll(logged, Text));
+			Assert.Equal("ASSERTION FAILED: No Logfile to close!", Text(listener.Lines[3]));
+		}
+
+		//---------------------------------------------------------------
+		[Fact]
+		public void ListenersAreAddedRemovedAndDroppedWhenDisconnected()
+		{
+			RecordingListener disconnected = new RecordingListener { ToThrow = new RemotingException("gone") };
+			RecordingListener last = new RecordingListener();
+			Listen(listener);
+			Listen(disconnected);
+			Listen(last);
+
+			Assert.False(XTrace.RemoveListener(new RecordingListener()));
+			XTrace.DebugInfo("one");
+			disconnected.ToThrow = null;
+			XTrace.DebugInfo("two");
+			Assert.True(XTrace.RemoveListener(last));
+			Assert.False(XTrace.RemoveListener(disconnected));
+			XTrace.DebugInfo("three");
+
+			Assert.Equal(new[] { "one", "two", "three" }, listener.Lines.ConvertAll(Text));
+			Assert.Empty(disconnected.Lines);
+			Assert.Equal(new[] { "one", "two" }, last.Lines.ConvertAll(Text));
+		}
+
+		//---------------------------------------------------------------
+		[Fact]
+		public void OtherListenerExceptionsReachTheCaller()
+		{
+			RecordingListener failing = new RecordingListener { ToThrow = new InvalidOperationException("broken") };
+			Listen(failing);
+
+			Assert.Throws<InvalidOperationException>(() => XTrace.Warning("lost"));
+			failing.ToThrow = null;
+			XTrace.Warning("kept");
+
+			Assert.Equal("WARNING: kept", Text(Assert.Single(failing.Lines)));
+		}
+
+		//---------------------------------------------------------------
+		[Fact]
+		public void ContextPrefixesDebugInfoAndForwardsTheRest()
+		{
+			XTraceContext context = new XTraceContext("Net");
+			Listen(listener);
+
+			context.DebugInfo("debug {0}", 1);
+			context.RelesaeInfo("release {0}", 2);
+			context.Warning("warning");
+			context.Error("error");
+			context.Assert(true, "holds");
+			Assert.Throws<XTrace.AssertionFailedException>(() => context.Assert(false, "assert"));
+			Assert.Throws<XTrace.FatalErrorException>(() => context.FatalError("fatal {0}", 3));
+
+			Assert.Equal(new[] { "Net: debug 1", "release 2", "WARNING: warning", "ERROR: error",
+				"ASSERTION FAILED: assert", "FATAL ERROR: fatal 3" }, listener.Lines.ConvertAll(Text));
+		}
+	}
+}

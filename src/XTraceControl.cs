@@ -43,7 +43,7 @@ namespace TraceEnvironment
 
 			newLines[newLength - 2] = line;
 			newLines[newLength - 1] = "";
-            Lines = newLines;
+            Text = String.Join(Environment.NewLine, newLines);
 
 			SelectionStart = TextLength;
 			ScrollToCaret();

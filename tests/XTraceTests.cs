@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Runtime.Remoting;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 using TraceEnvironment;
 
@@ -202,6 +204,46 @@ namespace TraceEnvironment.Tests
 
 			Assert.Equal(new[] { "Net: debug 1", "release 2", "WARNING: warning", "ERROR: error",
 				"ASSERTION FAILED: assert", "FATAL ERROR: fatal 3" }, listener.Lines.ConvertAll(Text));
+		}
+
+		//---------------------------------------------------------------
+		[Fact]
+		public void TraceControlShowsEveryLine()
+		{
+			using (XTraceControl traceControl = new XTraceControl { Multiline = true })
+			{
+				XTrace.TraceControl = traceControl;
+
+				XTrace.DebugInfo("one");
+				XTrace.Warning("two");
+				XTrace.Error("three");
+
+				// The text ends with a line break, so the last of its Lines is empty.
+				Assert.Equal(new[] { "one", "WARNING: two", "ERROR: three", "" },
+					Array.ConvertAll(traceControl.Lines, aLine => aLine.Length == 0 ? aLine : Text(aLine)));
+			}
+		}
+
+		//---------------------------------------------------------------
+		[Fact]
+		public void TraceControlShowsLinesFromOtherThreadsOnItsOwn()
+		{
+			using (XTraceControl traceControl = new XTraceControl { Multiline = true })
+			{
+				traceControl.CreateControl();
+				XTrace.TraceControl = traceControl;
+
+				Thread worker = new Thread(() => XTrace.ReleaseInfo("from worker"));
+				worker.Start();
+				worker.Join();
+				for (Int32 i = 0; i < 100 && traceControl.TextLength == 0; i++)
+				{
+					Application.DoEvents();
+					Thread.Sleep(10);
+				}
+
+				Assert.Equal("from worker", Text(traceControl.Lines[0]));
+			}
 		}
 	}
 }

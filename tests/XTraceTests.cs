@@ -152,7 +152,7 @@ namespace TraceEnvironment.Tests
 
 		//---------------------------------------------------------------
 		[Fact]
-		public void ListenersAreAddedRemovedAndDroppedWhenDisconnected()
+		public void ListenersAreAddedRemovedAndDroppedOnlyWhenDisconnected()
 		{
 			RecordingListener disconnected = new RecordingListener { ToThrow = new RemotingException("gone") };
 			RecordingListener last = new RecordingListener();
@@ -167,24 +167,14 @@ namespace TraceEnvironment.Tests
 			Assert.True(XTrace.RemoveListener(last));
 			Assert.False(XTrace.RemoveListener(disconnected));
 			XTrace.DebugInfo("three");
+			// Any other exception reaches the caller, and the listener stays.
+			Listen(new RecordingListener { ToThrow = new InvalidOperationException("broken") });
+			Assert.Throws<InvalidOperationException>(() => XTrace.DebugInfo("four"));
+			Assert.Throws<InvalidOperationException>(() => XTrace.DebugInfo("five"));
 
-			Assert.Equal(new[] { "one", "two", "three" }, listener.Lines.ConvertAll(Text));
+			Assert.Equal(new[] { "one", "two", "three", "four", "five" }, listener.Lines.ConvertAll(Text));
 			Assert.Empty(disconnected.Lines);
 			Assert.Equal(new[] { "one", "two" }, last.Lines.ConvertAll(Text));
-		}
-
-		//---------------------------------------------------------------
-		[Fact]
-		public void OtherListenerExceptionsReachTheCaller()
-		{
-			RecordingListener failing = new RecordingListener { ToThrow = new InvalidOperationException("broken") };
-			Listen(failing);
-
-			Assert.Throws<InvalidOperationException>(() => XTrace.Warning("lost"));
-			failing.ToThrow = null;
-			XTrace.Warning("kept");
-
-			Assert.Equal("WARNING: kept", Text(Assert.Single(failing.Lines)));
 		}
 
 		//---------------------------------------------------------------

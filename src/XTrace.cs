@@ -41,6 +41,7 @@ namespace TraceEnvironment
 
         //---------------------------------------------------------------
         static StreamWriter streamWriter = null;
+        static Object streamWriterLock = new Object();
         //---------------------------------------------------------------
         static XTraceControl traceControl = null;
 		public static XTraceControl TraceControl
@@ -113,11 +114,14 @@ namespace TraceEnvironment
 				Console.WriteLine(aFormat, aObjects);
 			}
 
-            if (streamWriter != null)
+            lock (streamWriterLock)
             {
-                // The log file gets every message, whichever display target was used. Nothing
-                // flushes after each write, so text can stay buffered until CloseLogfile.
-                streamWriter.WriteLine(aFormat, aObjects);
+                if (streamWriter != null)
+                {
+                    // The log file gets every message, whichever display target was used. Each
+                    // line is flushed at once, so it is kept even if CloseLogfile is never called.
+                    streamWriter.WriteLine(aFormat, aObjects);
+                }
             }
         }
 
@@ -138,8 +142,11 @@ namespace TraceEnvironment
         {
             // Opening a second file fails the assertion and throws. It does not silently replace
             // the first writer.
-            XTrace.Assert(streamWriter == null, "A Logfile is already open!");
-            streamWriter = new StreamWriter(aFileName);
+            lock (streamWriterLock)
+            {
+                XTrace.Assert(streamWriter == null, "A Logfile is already open!");
+                streamWriter = new StreamWriter(aFileName) { AutoFlush = true };
+            }
         }
 
         //---------------------------------------------------------------
@@ -147,9 +154,12 @@ namespace TraceEnvironment
         {
             // Calling this twice throws AssertionFailedException. Without that check, streamWriter
             // would be null on the second call.
-            XTrace.Assert(streamWriter != null, "No Logfile to close!");
-            streamWriter.Close();
-            streamWriter = null;
+            lock (streamWriterLock)
+            {
+                XTrace.Assert(streamWriter != null, "No Logfile to close!");
+                streamWriter.Close();
+                streamWriter = null;
+            }
         }
 
         //---------------------------------------------------------------

@@ -134,6 +134,11 @@ namespace TraceEnvironment.Tests
 			try
 			{
 				XTrace.DebugInfo("first {0}", 1);
+				// A message is in the file at once, not only after CloseLogfile.
+				using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+				{
+					Assert.Equal("first 1", Text(reader.ReadLine()));
+				}
 				Assert.Throws<XTrace.AssertionFailedException>(() => XTrace.OpenLogfile(path));
 				XTrace.Error("second");
 			}
@@ -148,6 +153,49 @@ namespace TraceEnvironment.Tests
 			Assert.Equal(new[] { "first 1", "ASSERTION FAILED: A Logfile is already open!", "ERROR: second" },
 				Array.ConvertAll(logged, Text));
 			Assert.Equal("ASSERTION FAILED: No Logfile to close!", Text(listener.Lines[3]));
+		}
+
+		//---------------------------------------------------------------
+		[Fact]
+		public void LogfileKeepsWholeLinesFromThreadsWhileItIsOpenedAndClosed()
+		{
+			Listen(listener);
+			Exception failure = null;
+			ThreadStart log = () =>
+			{
+				try
+				{
+					for (Int32 i = 0; i < 20000; i++)
+					{
+						XTrace.DebugInfo("message {0} in one piece", i);
+					}
+				}
+				catch (Exception exception)
+				{
+					failure = exception;
+				}
+			};
+			Thread first = new Thread(log), second = new Thread(log);
+			first.Start();
+			second.Start();
+			List<String> paths = new List<String>();
+			while (first.IsAlive || second.IsAlive)
+			{
+				paths.Add(Path.GetTempFileName());
+				XTrace.OpenLogfile(paths[paths.Count - 1]);
+				Thread.Sleep(1);
+				XTrace.CloseLogfile();
+			}
+
+			Assert.Null(failure);
+			foreach (String path in paths)
+			{
+				foreach (String line in File.ReadAllLines(path))
+				{
+					Assert.Matches(@"^message \d+ in one piece$", Text(line));
+				}
+				File.Delete(path);
+			}
 		}
 
 		//---------------------------------------------------------------

@@ -27,10 +27,9 @@ namespace TraceEnvironment
 
             if (Lines != null)
             {
-				// The array is always one longer than Lines, and at least 2 long. The last slot
-				// stays blank so the text ends with a line break. With Lines = ["a",""] we get
-				// ["a","", ""], then "a" is overwritten? No: slot newLength-2 = 1 takes the new
-				// line, giving ["a", line, ""].
+				// The array is one longer than Lines, and at least 2 long. The new line takes the
+				// blank last line of Lines, and the last slot stays blank so the text ends with a
+				// line break: ["a", ""] becomes ["a", line, ""].
 				newLength = Math.Max(Lines.Length + 1, 2);
 				newLines = new String[newLength];
                 Lines.CopyTo(newLines, 0);

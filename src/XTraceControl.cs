@@ -15,10 +15,9 @@ namespace TraceEnvironment
 		{
             if (InvokeRequired)
             {
-                delegateAddNewLine operation = new delegateAddNewLine(AddNewLine);
                 // BeginInvoke returns without waiting, so lines written from worker threads show
                 // up later than the call that produced them.
-                BeginInvoke(operation, new Object[] { line });
+                BeginInvoke(new delegateAddNewLine(AddNewLine), new Object[] { line });
                 return;
             }
 

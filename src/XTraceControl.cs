@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using System.IO;
 
 namespace TraceEnvironment
 {
@@ -51,9 +50,7 @@ namespace TraceEnvironment
 		{
 			// A message in which format items and arguments do not match throws a FormatException
 			// here, before anything is added.
-			StringWriter stringWriter = new StringWriter();
-			stringWriter.Write(aFormat, aObjects);
-            AddNewLine(stringWriter.GetStringBuilder().ToString());
+            AddNewLine(String.Format(aFormat, aObjects));
 		}
 	}
 }
